@@ -25,14 +25,6 @@ namespace WorkerDaemon.Tests
 
         string Run(string line) => Program.HandleLine(devices, line);
 
-        static (int, string) Main(string input, params string[] args)
-        {
-            var output = new StringWriter();
-            Console.SetIn(new StringReader(input));
-            Console.SetOut(output);
-            return (Program.Main(args), output.ToString().Trim());
-        }
-
         [Fact]
         public void StartConnectsTheRailOrFailsOnAnUnknownSerialNumber()
         {
@@ -41,14 +33,14 @@ namespace WorkerDaemon.Tests
             Assert.Contains("Max allowed position: 1000", log);
             Assert.Contains("Connected = True", log);
 
-            Assert.Equal((1, "error: Failed to find motor rail device with SN <RAIL-9>"), Main("", "--log", logPath, "--motor-rail", "RAIL-9"));
+            Assert.Equal((1, "error: Failed to find motor rail device with SN <RAIL-9>"), ProgramRun.Main("", "--log", logPath, "--motor-rail", "RAIL-9"));
         }
 
         [Fact]
         public void StartWithoutLogOrWithAnUnknownOptionPrintsUsage()
         {
-            Assert.Equal(2, Main("", "--motor-rail", "RAIL-1").Item1);
-            Assert.Equal(2, Main("", "--log", logPath, "--fly").Item1);
+            Assert.Equal(2, ProgramRun.Main("", "--motor-rail", "RAIL-1").Item1);
+            Assert.Equal(2, ProgramRun.Main("", "--log", logPath, "--fly").Item1);
         }
 
         [Fact]
@@ -87,7 +79,7 @@ namespace WorkerDaemon.Tests
         public void EndOfInputDisconnectsTheRail()
         {
             var log = Path.GetTempFileName();
-            Assert.Equal((0, "{\"position\":0}"), Main("\nMotorRail get_position\n", "--log", log, "--motor-rail", "RAIL-2"));
+            Assert.Equal((0, "{\"position\":0}"), ProgramRun.Main("\nMotorRail get_position\n", "--log", log, "--motor-rail", "RAIL-2"));
             Assert.EndsWith("MR: Disconnecting motor rail device RAIL-2", File.ReadAllText(log).Trim());
         }
 

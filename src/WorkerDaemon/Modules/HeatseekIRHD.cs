@@ -189,7 +189,7 @@ namespace WorkerDaemon.Modules
 
             {
                 "download_config",
-                new CommandDefinition(DownloadLogs, new List<Type>() {typeof(string)})
+                new CommandDefinition(GetDeviceSettings, new List<Type>() {typeof(string)})
             }
             
         };
