@@ -94,7 +94,8 @@ namespace WorkerDaemon
             }
             catch (Exception e)
             {
-                return "error: " + e.Message;
+                // A message may span lines, such as a device's reply; the reply stays one line.
+                return "error: " + e.Message.ReplaceLineEndings(" ");
             }
         }
     }

@@ -88,12 +88,10 @@ namespace Inframet.RP2NUC.API
         public int Count => devices.Count;
 
         /// <summary>
-        /// Reads the rails listed in RP2NUC_RAILS; with rescan false, a list already read is kept.
+        /// Reads the rails listed in RP2NUC_RAILS again.
         /// </summary>
         public void RetrieveDevice(bool rescan)
         {
-            if (!rescan && devices.Count > 0)
-                return;
             var serials = (Environment.GetEnvironmentVariable("RP2NUC_RAILS") ?? "")
                 .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             devices = serials.Select(sn => known.TryGetValue(sn, out var dev) ? dev : known[sn] = new SimulatedRail(sn)).ToList();

@@ -45,10 +45,12 @@ namespace WorkerDaemon.Tests
         [Fact]
         public void IdentityAndHealth()
         {
-            Assert.Equal(Json("get_version").GetProperty("sensor-serial-number").GetString(), Json("get_sensor_id").GetProperty("sensor-id").GetString());
-            Assert.Equal(5, Json("get_version").EnumerateObject().Count());
-            Assert.All(Json("get_temperatures").EnumerateObject(), t => Assert.Equal(JsonValueKind.Number, t.Value.ValueKind));
-            Assert.Equal(4, Json("get_temperatures").EnumerateObject().Count());
+            var version = Json("get_version");
+            Assert.Equal(5, version.EnumerateObject().Count());
+            Assert.Equal(version.GetProperty("sensor-serial-number").GetString(), Json("get_sensor_id").GetProperty("sensor-id").GetString());
+            var temperatures = Json("get_temperatures").EnumerateObject().ToList();
+            Assert.Equal(4, temperatures.Count);
+            Assert.All(temperatures, t => Assert.Equal(JsonValueKind.Number, t.Value.ValueKind));
             Assert.Equal(13, Json("get_image_processing_status").EnumerateObject().Count());
         }
 
@@ -106,7 +108,9 @@ namespace WorkerDaemon.Tests
                 Assert.Equal("{}", Run(command));
             Assert.Equal("{}", Run($"download_nuc_table {File("table.csv")}"));
             Assert.Contains("\n5,", System.IO.File.ReadAllText(File("table.csv")));
-            Assert.StartsWith("error: Soclient command:<soclient ctdmaster restore-nuc i::7> failed.", Run("restore_nuc 7"));
+            var error = Run("restore_nuc 7");
+            Assert.StartsWith("error: Soclient command:<soclient ctdmaster restore-nuc i::7> failed.", error);
+            Assert.DoesNotContain("\n", error);
         }
 
         [Fact]
