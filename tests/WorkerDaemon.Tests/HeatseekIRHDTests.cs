@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -82,6 +83,13 @@ namespace WorkerDaemon.Tests
             var status = Json("get_image_processing_status");
             Assert.Equal(2.5, status.GetProperty("digital-zoom").GetDouble());
             Assert.Equal(3, status.GetProperty("current-nuc").GetInt32());
+
+            // A host whose culture writes a decimal comma still sends the zoom with a dot.
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { Assert.Equal("{}", Run("set_digital_zoom 1.5")); }
+            finally { CultureInfo.CurrentCulture = culture; }
+            Assert.Equal(1.5, Json("get_image_processing_status").GetProperty("digital-zoom").GetDouble());
         }
 
         [Fact]

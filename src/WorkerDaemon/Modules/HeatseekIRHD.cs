@@ -213,10 +213,8 @@ namespace WorkerDaemon.Modules
 
         private Dictionary<string, object> SetDigitalZoom(List<object> param)
         {
-            // The value is formatted with two decimals in the current culture. On a culture that
-            // uses a comma as the decimal separator, the comma is sent as is. Replies are read
-            // with InvariantCulture.
-            SendSoclientCmd($"soclient ctdmaster set-param s::zoom-digital::f::{param[0]:0.00}");
+            // The value is formatted with two decimals and a dot, whatever the host's culture.
+            SendSoclientCmd(FormattableString.Invariant($"soclient ctdmaster set-param s::zoom-digital::f::{param[0]:0.00}"));
             return new Dictionary<string, object>();
         }
 
@@ -270,13 +268,12 @@ namespace WorkerDaemon.Modules
         private Dictionary<string, object> GetLensPosition(List<object> param)
         {
             var result = SendSoclientCmd("soclient bdrlens status");
-            // All eight fields are parsed as unsigned. A negative value, such as a temperature
-            // below zero, makes Convert.ToUInt32 throw OverflowException.
+            // The temperature is signed, as it may be below zero; the other fields are unsigned.
             return new Dictionary<string, object>
             {
                 { "zoom" ,  Convert.ToUInt32(result[0])},
                 { "focus" , Convert.ToUInt32(result[1])},
-                { "temperature" , Convert.ToUInt32(result[2])},
+                { "temperature" , Convert.ToInt32(result[2])},
                 { "bit" , Convert.ToUInt32(result[3])},
                 { "work-hours" , Convert.ToUInt32(result[4])},
                 { "busy" , Convert.ToUInt32(result[5])},

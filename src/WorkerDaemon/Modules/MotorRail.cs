@@ -36,6 +36,10 @@ namespace WorkerDaemon.Modules
         /// as arrived.
         /// </summary>
         readonly float positionThreshold = 5.0f;
+        /// <summary>
+        /// Polls, 2 seconds apart, that a move may take before it counts as failed: two minutes.
+        /// </summary>
+        readonly int maxPositionPolls = 60;
         public MotorRail(Logger lg, string serialNumber)
         {
             logger = lg;
@@ -136,7 +140,8 @@ namespace WorkerDaemon.Modules
 
         /// <summary>
         /// Blocks until the reading falls inside the tolerance window, polling every 2 seconds. It
-        /// returns only on arrival; device exceptions propagate to the caller.
+        /// returns on arrival and throws when the rail has not arrived after maxPositionPolls
+        /// polls; device exceptions propagate to the caller.
         /// </summary>
         void TrySetPos(float position)
         {
@@ -147,8 +152,11 @@ namespace WorkerDaemon.Modules
             float max = position + positionThreshold;
 
             var currPosition = device.Position;
+            int polls = 0;
             while (currPosition < min || currPosition > max)
             {
+                if (++polls > maxPositionPolls)
+                    throw new ApplicationException("Motor rail did not reach the position in time!");
                 System.Threading.Thread.Sleep(2000);
                 currPosition = device.Position;
             }
