@@ -655,10 +655,9 @@ namespace WorkerDaemon.Modules
             // After the header the reply alternates name, value. Keeping the odd positions returns
             // only the values, in reply order. For "h0::h1::s::h3::k1::v1::k2::v2" this gives [v1,
             // v2].
-            var valuesWithoutStatus = words.Skip(4).
+            return words.Skip(4).
                 Where((_, i) => i % 2 == 1)
                 .ToList();
-            return valuesWithoutStatus;
         }
     }
 }

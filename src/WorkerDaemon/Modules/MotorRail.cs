@@ -109,7 +109,7 @@ namespace WorkerDaemon.Modules
 
         public Dictionary<string, object> GetInfo(List<object> param)
         {
-            var infoDict = new Dictionary<string, object> {
+            return new Dictionary<string, object> {
                 { "serial-number", device.SerialNumber },
                 { "platform-speed", (int)device.PlatformSpeed },
                 { "calibration-unit", device.Calibration.UnitCalibration == Unit.inch ? "inch" : "milimeter" },
@@ -117,8 +117,6 @@ namespace WorkerDaemon.Modules
                 { "max-position", device.Calibration.MaxPosition },
                 { "resolution", device.Calibration.Resolution },
             };
-
-            return infoDict;
         }
 
         public Dictionary<string, object> ResetPosition(List<object> param)
